@@ -210,7 +210,7 @@ namespace Sensors.Bluetooth
                         // dataSize is the index of the trailer byte: 4 header bytes, then the
                         // payload, then one trailer byte.
                         dataSize = i + 4 + noInBytes;
-                        if (dataSize <= offset + streamHead)
+                        if (dataSize < offset + streamHead)
                         {
                             // The trailer must equal the link id with every bit flipped. If it
                             // does not, this 191 is treated as data and the scan moves on by one
@@ -973,9 +973,8 @@ namespace Sensors.Bluetooth
                 else if (line.StartsWith(@"OK:,TO:,"))
                 {
                     pairingInProgress = true;
-                    // Substring(5) leaves out "OK:,", so the reply to the dongle starts with
-                    // "TO:," plus the address.
-                    string macAddress = line.Substring(5).TrimEnd('?');
+                    // The address follows "OK:,TO:," and ends before the '?'.
+                    string macAddress = line.Substring(8).TrimEnd('?');
                     LanratiaBluetoothSensorInfo descriptor = GetDongleManager().GetDescriptor(macAddress);
                     if (descriptor != null)
                     {

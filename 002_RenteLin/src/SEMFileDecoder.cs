@@ -126,7 +126,32 @@ class SEMFileDecoder : System.IDisposable
 
 	#endregion
 
-	#region Destructor and Public Methods
+	#region Constructor, Destructor and Public Methods
+
+	/// <summary>
+	/// Opens the SEM file and its decoder; StartSEMStream then collects the ECG lead-one samples.
+	/// </summary>
+	public SEMFileDecoder(string path) {
+		this.mSEMChannelData = new List<double>();
+		this.k256HzPeriodTicks = TimeSpan.TicksPerSecond / 256.0;
+		this.mSEMFileConnection = new SemParserLibrary.SemFileConnection(path);
+		this.mSEMDecoder = new SemParserLibrary.SemDevice();
+		this.mSEMDecoder.ECGDataReceived += this.OnECGDataReceived;
+	}
+
+	/// <summary>
+	/// Keeps each lead-one sample with its time, 3.90625 ms after the one before; the first time is
+	/// the record's start.
+	/// </summary>
+	void OnECGDataReceived(object sender, ECGSemMessageEventArgs e) {
+		for (int i = 0; i < e.Lead1.Length; i++) {
+			DateTime sampleTime = e.SessionTime.AddTicks((long)(i * this.k256HzPeriodTicks));
+			if (this.mECGSampleTimes.Count == 0)
+				this.mRecordStartTimeDate = sampleTime;
+			this.mECGSampleTimes.Add(sampleTime);
+			this.mSEMChannelData.Add(e.Lead1[i]);
+		}
+	}
 
 	void _Dispose() {
 		if(this.mSEMChannelData != null) {

@@ -1,0 +1,7 @@
+namespace Sensors.Bluetooth
+{
+    internal enum PartNumber : byte
+    {
+        UNKNOWN = 0
+    }
+}
