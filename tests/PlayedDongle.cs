@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// The test's side of a dongle: a loopback listener named in SIUSBXP_DEVICES that reads and
+/// writes the dongle's frames (191, id, 2 length bytes, payload, id with every bit flipped).
+/// </summary>
+internal sealed class PlayedDongle : IDisposable
+{
+    private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+    private readonly List<byte> received = new List<byte>();
+    private Socket peer;
+
+    public PlayedDongle()
+    {
+        // UsbSerialPort posts its events to the creating thread's context and never completes that
+        // operation, which xunit's test context would wait for: the thread pool serves them instead.
+        System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        this.listener.Start();
+        Environment.SetEnvironmentVariable("SIUSBXP_DEVICES", this.Name);
+    }
+
+    public string Name
+    {
+        get { return "127.0.0.1:" + ((IPEndPoint)this.listener.LocalEndpoint).Port; }
+    }
+
+    public Socket Peer
+    {
+        get
+        {
+            if (this.peer == null)
+            {
+                this.peer = this.listener.AcceptSocket();
+                this.peer.ReceiveTimeout = 10000;
+            }
+            return this.peer;
+        }
+    }
+
+    public static byte[] Frame(byte id, string text)
+    {
+        byte[] payload = Encoding.ASCII.GetBytes(text);
+        byte[] frame = new byte[payload.Length + 5];
+        frame[0] = 191;
+        frame[1] = id;
+        frame[2] = (byte)(payload.Length >> 8);
+        frame[3] = (byte)payload.Length;
+        payload.CopyTo(frame, 4);
+        frame[frame.Length - 1] = (byte)(id ^ 255);
+        return frame;
+    }
+
+    public void Send(byte id, string text)
+    {
+        this.Peer.Send(Frame(id, text));
+    }
+
+    /// <summary>Reads frames until one on the id starts with the text; returns that frame's text.</summary>
+    public string Expect(byte id, string prefix)
+    {
+        while (true)
+        {
+            int start = this.received.IndexOf(191);
+            if (start >= 0 && this.received.Count >= start + 4)
+            {
+                int length = (this.received[start + 2] << 8) + this.received[start + 3];
+                if (this.received.Count >= start + length + 5)
+                {
+                    byte frameId = this.received[start + 1];
+                    string text = Encoding.ASCII.GetString(this.received.GetRange(start + 4, length).ToArray());
+                    this.received.RemoveRange(0, start + length + 5);
+                    if (frameId == id && text.StartsWith(prefix))
+                    {
+                        return text;
+                    }
+                    continue;
+                }
+            }
+            byte[] chunk = new byte[4096];
+            int read = this.Peer.Receive(chunk);
+            if (read == 0)
+            {
+                throw new InvalidOperationException("The port closed before " + prefix + " came.");
+            }
+            this.received.AddRange(new ArraySegment<byte>(chunk, 0, read));
+        }
+    }
+
+    public void Dispose()
+    {
+        if (this.peer != null)
+        {
+            this.peer.Close();
+        }
+        this.listener.Stop();
+    }
+}
