@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using Lanratia.DongleExtension;
+using SemParserLibrary;
+using Sensors.Bluetooth;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -15,6 +19,11 @@ internal sealed class PlayedDongle : IDisposable
     private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
     private readonly List<byte> received = new List<byte>();
     private Socket peer;
+    private LanratiaDongleManager manager;
+
+    /// <summary>The last sensor link the manager handed on; LinkAdded is set then.</summary>
+    public ISemConnection Link;
+    public readonly ManualResetEventSlim LinkAdded = new ManualResetEventSlim();
 
     public PlayedDongle()
     {
@@ -41,6 +50,50 @@ internal sealed class PlayedDongle : IDisposable
             }
             return this.peer;
         }
+    }
+
+    /// <summary>Starts a manager on this dongle, which the dongle disposes.</summary>
+    public LanratiaDongleManager StartManager(params LanratiaBluetoothSensorInfo[] sensors)
+    {
+        this.manager = new LanratiaDongleManager(sensors);
+        this.manager.DeviceAdded += delegate(ISemConnection link)
+        {
+            this.Link = link;
+            this.LinkAdded.Set();
+        };
+        this.manager.Start();
+        return this.manager;
+    }
+
+    /// <summary>Starts a manager and answers its handshake up to the last setup command.</summary>
+    public LanratiaDongleManager StartConnected(params LanratiaBluetoothSensorInfo[] sensors)
+    {
+        this.StartManager(sensors);
+        this.Expect(255, "<Data request>");
+        this.Send(255, "OK:,CONNECTED");
+        for (int i = 1; i <= 4; i++)
+        {
+            this.Expect(255, "<Setup command " + i + ">");
+        }
+        return this.manager;
+    }
+
+    /// <summary>Reads the link until it has the length asked for, closes, or 5 s pass.</summary>
+    public static string ReadText(ISemConnection link, int length)
+    {
+        StringBuilder text = new StringBuilder();
+        byte[] chunk = new byte[256];
+        int deadline = Environment.TickCount + 5000;
+        while (text.Length < length && Environment.TickCount < deadline)
+        {
+            int read = link.Read(chunk, 0, chunk.Length);
+            if (read < 0)
+            {
+                break;
+            }
+            text.Append(Encoding.ASCII.GetString(chunk, 0, read));
+        }
+        return text.ToString();
     }
 
     public static byte[] Frame(byte id, string text)
@@ -94,6 +147,10 @@ internal sealed class PlayedDongle : IDisposable
 
     public void Dispose()
     {
+        if (this.manager != null)
+        {
+            this.manager.Dispose();
+        }
         if (this.peer != null)
         {
             this.peer.Close();
