@@ -13,7 +13,7 @@ public class DongleManagerTests
         {
             LanratiaDongleManager manager = dongle.StartConnected();
             ManualResetEventSlim completed = new ManualResetEventSlim();
-            manager.ScanCompleted += delegate { completed.Set(); };
+            manager.AddScanCompletedHandler(delegate { completed.Set(); });
 
             manager.Scan(5);
             dongle.Expect(255, "SS,5");

@@ -56,11 +56,11 @@ internal sealed class PlayedDongle : IDisposable
     public LanratiaDongleManager StartManager(params LanratiaBluetoothSensorInfo[] sensors)
     {
         this.manager = new LanratiaDongleManager(sensors);
-        this.manager.DeviceAdded += delegate(ISemConnection link)
+        this.manager.AddDeviceAddedHandler(delegate(ISemConnection link)
         {
             this.Link = link;
             this.LinkAdded.Set();
-        };
+        });
         this.manager.Start();
         return this.manager;
     }

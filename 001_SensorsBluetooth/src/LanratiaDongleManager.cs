@@ -19,6 +19,8 @@ namespace Lanratia.DongleExtension
         private Timer searchTimer;
         private int nextSensor;
         private byte scanCount;
+        private Action<ISemConnection> deviceAdded;
+        private EventHandler scanCompleted;
 
         public LanratiaDongleManager(IEnumerable<LanratiaBluetoothSensorInfo> knownSensors)
         {
@@ -27,10 +29,32 @@ namespace Lanratia.DongleExtension
 
         public ISemCoreDecoderOutputLogging LogHandler { get; set; }
 
-        /// <summary>Raised with each new sensor link, from the thread that read its first frame.</summary>
-        public event Action<ISemConnection> DeviceAdded;
+        /// <summary>
+        /// The handler gets each new sensor link, on the thread that read the link's first frame.
+        /// </summary>
+        public void AddDeviceAddedHandler(Action<ISemConnection> value)
+        {
+            Action<ISemConnection> handler = this.deviceAdded;
+            Action<ISemConnection> oldHandler;
+            do
+            {
+                oldHandler = handler;
+                Action<ISemConnection> newHandler = (Action<ISemConnection>)Delegate.Combine(oldHandler, value);
+                handler = Interlocked.CompareExchange<Action<ISemConnection>>(ref this.deviceAdded, newHandler, oldHandler);
+            } while (handler != oldHandler);
+        }
 
-        public event EventHandler ScanCompleted;
+        public void AddScanCompletedHandler(EventHandler value)
+        {
+            EventHandler handler = this.scanCompleted;
+            EventHandler oldHandler;
+            do
+            {
+                oldHandler = handler;
+                EventHandler newHandler = (EventHandler)Delegate.Combine(oldHandler, value);
+                handler = Interlocked.CompareExchange<EventHandler>(ref this.scanCompleted, newHandler, oldHandler);
+            } while (handler != oldHandler);
+        }
 
         /// <summary>Opens every attached dongle and starts the periodic search for known sensors.</summary>
         public void Start()
@@ -95,7 +119,7 @@ namespace Lanratia.DongleExtension
 
         internal void AddDevice(DeviceConnection connection)
         {
-            Action<ISemConnection> handler = this.DeviceAdded;
+            Action<ISemConnection> handler = this.deviceAdded;
             if (handler != null)
             {
                 handler(connection);
@@ -201,7 +225,7 @@ namespace Lanratia.DongleExtension
 
         private void OnScanCompleted(object sender, EventArgs e)
         {
-            EventHandler handler = this.ScanCompleted;
+            EventHandler handler = this.scanCompleted;
             if (handler != null)
             {
                 handler(this, EventArgs.Empty);

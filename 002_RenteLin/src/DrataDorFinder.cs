@@ -26,8 +26,8 @@ internal sealed class DrataDorFinder : IDisposable
 		// ports then post their data to.
 		mDialog = new ScanningDialogForm();
 		mDongles = new LanratiaDongleManager(sensors);
-		mDongles.DeviceAdded += OnDeviceAdded;
-		mDongles.ScanCompleted += OnScanCompleted;
+		mDongles.AddDeviceAddedHandler(OnDeviceAdded);
+		mDongles.AddScanCompletedHandler(OnScanCompleted);
 		mDongles.Start();
 		mDialog.BeginInvoke(mDialog.showDelegate);
 		mDongles.Scan(SCAN_COUNT);
