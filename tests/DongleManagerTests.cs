@@ -47,10 +47,10 @@ public class DongleManagerTests
         using (PlayedDongle dongle = new PlayedDongle())
         {
             dongle.StartManager();
-            byte[] first = PlayedDongle.Frame(1, "ID,1\n");
-            byte[] bad = PlayedDongle.Frame(1, "ID,0\n");
+            byte[] first = DongleStandIn.Frame(1, "ID,1\n");
+            byte[] bad = DongleStandIn.Frame(1, "ID,0\n");
             bad[bad.Length - 1] = 0;
-            byte[] last = PlayedDongle.Frame(1, "ID,2\n");
+            byte[] last = DongleStandIn.Frame(1, "ID,2\n");
 
             dongle.Peer.Send(first, 0, 3, 0);
             Thread.Sleep(300);

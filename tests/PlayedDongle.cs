@@ -12,7 +12,7 @@ using Sensors.Bluetooth;
 
 /// <summary>
 /// The test's side of a dongle: a loopback listener named in SIUSBXP_DEVICES that reads and
-/// writes the dongle's frames (191, id, 2 length bytes, payload, id with every bit flipped).
+/// writes the dongle's frames.
 /// </summary>
 internal sealed class PlayedDongle : IDisposable
 {
@@ -96,22 +96,9 @@ internal sealed class PlayedDongle : IDisposable
         return text.ToString();
     }
 
-    public static byte[] Frame(byte id, string text)
-    {
-        byte[] payload = Encoding.ASCII.GetBytes(text);
-        byte[] frame = new byte[payload.Length + 5];
-        frame[0] = 191;
-        frame[1] = id;
-        frame[2] = (byte)(payload.Length >> 8);
-        frame[3] = (byte)payload.Length;
-        payload.CopyTo(frame, 4);
-        frame[frame.Length - 1] = (byte)(id ^ 255);
-        return frame;
-    }
-
     public void Send(byte id, string text)
     {
-        this.Peer.Send(Frame(id, text));
+        this.Peer.Send(DongleStandIn.Frame(id, text));
     }
 
     /// <summary>Reads frames until one on the id starts with the text; returns that frame's text.</summary>

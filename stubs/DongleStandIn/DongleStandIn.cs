@@ -58,6 +58,20 @@ public sealed class DongleStandIn : IDisposable
         this.listener.Stop();
     }
 
+    /// <summary>A frame of the dongle protocol: 191, id, 2 length bytes, payload, id with every bit flipped.</summary>
+    public static byte[] Frame(byte id, string text)
+    {
+        byte[] payload = Encoding.ASCII.GetBytes(text);
+        byte[] frame = new byte[payload.Length + 5];
+        frame[0] = 191;
+        frame[1] = id;
+        frame[2] = (byte)(payload.Length >> 8);
+        frame[3] = (byte)payload.Length;
+        payload.CopyTo(frame, 4);
+        frame[frame.Length - 1] = (byte)(id ^ 255);
+        return frame;
+    }
+
     private void AcceptLoop()
     {
         try
@@ -235,17 +249,9 @@ public sealed class DongleStandIn : IDisposable
 
         private void Send(byte id, string text)
         {
-            byte[] payload = Encoding.ASCII.GetBytes(text);
-            byte[] frame = new byte[payload.Length + 5];
-            frame[0] = 191;
-            frame[1] = id;
-            frame[2] = (byte)(payload.Length >> 8);
-            frame[3] = (byte)payload.Length;
-            payload.CopyTo(frame, 4);
-            frame[frame.Length - 1] = (byte)(id ^ 255);
             lock (this.socket)
             {
-                this.socket.Send(frame);
+                this.socket.Send(Frame(id, text));
             }
         }
     }
