@@ -126,7 +126,7 @@ class SEMFileDecoder : System.IDisposable
 
 	#endregion
 
-	#region Constructor, Destructor and Public Methods
+	#region Destructor and Public Methods
 
 	/// <summary>
 	/// Opens the SEM file and its decoder; StartSEMStream then collects the ECG lead-one samples.
