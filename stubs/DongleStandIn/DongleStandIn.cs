@@ -1,6 +1,7 @@
 // Stand-in for the USB Bluetooth dongle and its sensors (a device: not rebuilt), see the README. It
-// listens on a loopback port for the SiUSBXp stand-in, answers the dongle protocol of
-// shared/DESIGN.md, and streams the stand-in sensor format with generated values on each open link.
+// listens on a loopback port for the SiUSBXp stand-in, answers the dongle protocol that
+// BluetoothConnectionManager speaks, and streams the README's stand-in sensor format with generated
+// values on each open link.
 // Usage: DongleStandIn <port> <address>[:<pin>] ...
 using System;
 using System.Collections.Generic;

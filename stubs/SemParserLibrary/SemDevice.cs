@@ -1,5 +1,5 @@
 // Stand-in for the sensor maker's decoder SDK (SemParserLibrary), see the README: decodes the
-// stand-in sensor format of shared/DESIGN.md (one ASCII line per message) from an ISemConnection
+// stand-in sensor format of the README (one ASCII line per message) from an ISemConnection
 // and raises an event per message; each setting call sends one text line to the sensor.
 using System;
 using System.Globalization;
