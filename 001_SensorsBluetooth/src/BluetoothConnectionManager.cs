@@ -29,7 +29,7 @@ namespace Sensors.Bluetooth
 
         private int lastReceiveTick = Environment.TickCount;
         private int lastPacketTick = Environment.TickCount;
-        private static Dictionary<string, string> nameCache = new Dictionary<string, string>();
+        private static Dictionary<string, string> nameCache = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private byte[] pendingBuffer = new byte[MaxPendingLength];
         private bool pairingInProgress;
 
@@ -92,8 +92,8 @@ namespace Sensors.Bluetooth
         }
 
         /// <summary>
-        /// Keys are stored in lower case here, but scan replies store names under the address
-        /// exactly as the dongle sends it. Lookups with a different case will miss.
+        /// Keys are stored in lower case here, and scan replies store names under the address
+        /// exactly as the dongle sends it; the cache ignores case, so either finds the other.
         /// </summary>
         internal static void CopyNamesToCache(Dictionary<string, string> descriptors)
         {
@@ -458,28 +458,33 @@ namespace Sensors.Bluetooth
             }
             if (GetState() == SemDeviceConnectionState.Connected)
             {
-                // This runs every fifth tick, about every 25 s. An id that has an address but no
-                // child object is removed only if it is still in that state on two checks in a
-                // row.
-                if (staleCheckCountdown <= 0)
+                // Under the receive lock, so frames and events being handled meanwhile do not
+                // change the link maps while stale links are removed.
+                lock (receiveLock)
                 {
-                    staleCheckCountdown = 4;
-                    // These are ids the dongle reported as connected that never produced a child,
-                    // because no frame has arrived for them.
-                    IEnumerable<byte> children = L.Enumerable.Except(connectionAddresses.Keys, connections.Keys);
-                    if (L.Enumerable.Count(children) == 0)
-                        staleConnectionIds = null;
-                    else if (staleConnectionIds == null)
-                        staleConnectionIds = L.Enumerable.ToList(children);
-                    else
+                    // This runs every fifth tick, about every 25 s. An id that has an address but
+                    // no child object is removed only if it is still in that state on two checks
+                    // in a row.
+                    if (staleCheckCountdown <= 0)
                     {
-                        foreach (byte child in L.Enumerable.Intersect(staleConnectionIds, children))
-                            RemoveConnection(child, true);
-                        staleConnectionIds = L.Enumerable.ToList(children);
+                        staleCheckCountdown = 4;
+                        // These are ids the dongle reported as connected that never produced a
+                        // child, because no frame has arrived for them.
+                        IEnumerable<byte> children = L.Enumerable.Except(connectionAddresses.Keys, connections.Keys);
+                        if (L.Enumerable.Count(children) == 0)
+                            staleConnectionIds = null;
+                        else if (staleConnectionIds == null)
+                            staleConnectionIds = L.Enumerable.ToList(children);
+                        else
+                        {
+                            foreach (byte child in L.Enumerable.Intersect(staleConnectionIds, children))
+                                RemoveConnection(child, true);
+                            staleConnectionIds = L.Enumerable.ToList(children);
+                        }
                     }
+                    else
+                        staleCheckCountdown--;
                 }
-                else
-                    staleCheckCountdown--;
             }
             try
             {
@@ -553,8 +558,9 @@ namespace Sensors.Bluetooth
         private void CloseConnection(bool fixDisconnection)
         {
             // The exchange lets only one caller into teardown at a time, and the flag is cleared
-            // again in finally. Calls made while the state is Closed return at once.
-            if (Interlocked.Exchange(ref disconnecting, 1) > 0 || GetState() == SemDeviceConnectionState.Closed)
+            // again in finally. Calls made while the state is Closed return at once, leaving the
+            // flag as it was.
+            if (GetState() == SemDeviceConnectionState.Closed || Interlocked.Exchange(ref disconnecting, 1) > 0)
                 return;
 
             if (fixDisconnection)

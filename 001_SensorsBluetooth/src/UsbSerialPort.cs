@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
@@ -34,11 +35,10 @@ namespace Sensors.Bluetooth
 		private ushort lineControl;
 
 		/// <summary>
-		/// Filled by caller threads and drained by the reader thread between reads. Queue&lt;T&gt;
-		/// is not thread-safe, so concurrent enqueues and the dequeue loop are not synchronised by
-		/// this class.
+		/// Filled by caller threads and drained by the reader thread between reads; the concurrent
+		/// queue keeps enqueues from several threads and the dequeue loop apart.
 		/// </summary>
-		private Queue<Action<IUsbDriver>> pendingActions = new Queue<Action<IUsbDriver>>();
+		private ConcurrentQueue<Action<IUsbDriver>> pendingActions = new ConcurrentQueue<Action<IUsbDriver>>();
 
 		private volatile bool stopRequested;
 
@@ -156,8 +156,7 @@ namespace Sensors.Bluetooth
 
 		/// <summary>
 		/// Only signals the reader thread; the handle is closed by ReadLoop once it notices
-		/// stopRequested. A queued reset is skipped, because the drain loop stops when
-		/// stopRequested is set.
+		/// stopRequested, after it has run what is still queued, such as the reset.
 		/// </summary>
 		public void ReleaseResources(bool reset)
 		{
@@ -198,12 +197,11 @@ namespace Sensors.Bluetooth
 
 		public void SetStopBits(StopBits stopBits)
 		{
-			// newLineControl is computed from the value at call time, not when the action runs.
-			// Back-to-back setters queued before any runs therefore each start from the old
-			// lineControl, and the last one applied overwrites the earlier fields.
-			ushort newLineControl = (ushort)((int)this.lineControl & 65520 | (int)((byte)stopBits));
+			// newLineControl is computed when the action runs, so back-to-back setters queued
+			// before any runs each keep the fields the earlier ones set.
 			this.pendingActions.Enqueue(new Action<IUsbDriver>(delegate(IUsbDriver driver)
 			{
+				ushort newLineControl = (ushort)((int)this.lineControl & 65520 | (int)((byte)stopBits));
 				if (driver.SetLineControl(newLineControl) == UsbStatus.TORSANO_SUCCESS)
 				{
 					this.lineControl = newLineControl;
@@ -218,9 +216,9 @@ namespace Sensors.Bluetooth
 
 		public void SetParity(Parity parity)
 		{
-			ushort newLineControl = (ushort)((int)this.lineControl & 65295 | (int)((byte)parity) << 4);
 			this.pendingActions.Enqueue(new Action<IUsbDriver>(delegate(IUsbDriver driver)
 			{
+				ushort newLineControl = (ushort)((int)this.lineControl & 65295 | (int)((byte)parity) << 4);
 				if (driver.SetLineControl(newLineControl) == UsbStatus.TORSANO_SUCCESS)
 				{
 					this.lineControl = newLineControl;
@@ -235,9 +233,9 @@ namespace Sensors.Bluetooth
 
 		public void SetDataBits(byte dataBits)
 		{
-			ushort newLineControl = (ushort)((int)this.lineControl & 255 | (int)dataBits << 8);
 			this.pendingActions.Enqueue(new Action<IUsbDriver>(delegate(IUsbDriver driver)
 			{
+				ushort newLineControl = (ushort)((int)this.lineControl & 255 | (int)dataBits << 8);
 				if (driver.SetLineControl(newLineControl) == UsbStatus.TORSANO_SUCCESS)
 				{
 					this.lineControl = newLineControl;
@@ -296,7 +294,7 @@ namespace Sensors.Bluetooth
 					uint offset = 0U;
 					// Writes over 4096 bytes are copied out in 4096-byte chunks. The offset
 					// advances by the bytes actually written, so a short write resends the rest. A
-					// write that reports 0 bytes would loop forever.
+					// write that fails or reports 0 bytes ends it.
 					if (length > 4096U)
 					{
 						byte[] chunk = new byte[4096];
@@ -306,7 +304,10 @@ namespace Sensors.Bluetooth
 						{
 							uint count = Math.Min(remaining, 4096U);
 							Buffer.BlockCopy(data, (int)offset, chunk, 0, (int)count);
-							driver.Write(chunk, count, ref written, IntPtr.Zero);
+							if (driver.Write(chunk, count, ref written, IntPtr.Zero) != UsbStatus.TORSANO_SUCCESS || written == 0U)
+							{
+								return;
+							}
 							remaining -= written;
 							offset += written;
 						}
@@ -396,14 +397,28 @@ namespace Sensors.Bluetooth
 				}
 				try
 				{
-					while (!this.stopRequested && this.pendingActions.Any<Action<IUsbDriver>>())
+					Action<IUsbDriver> action;
+					while (!this.stopRequested && this.pendingActions.TryDequeue(out action))
 					{
-						this.pendingActions.Dequeue()(driver);
+						action(driver);
 					}
 				}
 				catch
 				{
 				}
+			}
+			// What is still queued, such as the reset that ReleaseResources queues, runs before the
+			// handle closes.
+			try
+			{
+				Action<IUsbDriver> action;
+				while (this.pendingActions.TryDequeue(out action))
+				{
+					action(driver);
+				}
+			}
+			catch
+			{
 			}
 			// If the first Close fails, it is retried once.
 			if (driver.Close() != UsbStatus.TORSANO_SUCCESS)
