@@ -315,9 +315,9 @@ internal unsafe partial class DrataDor : IDisposable
 				writePos = ReadIntegerSamples(mNextReadChannelIndex, writePos, bytesToRead, ref mReadRemaining);
 			}
 
-			// This subtracts the total bytes written since the start of the call, not just this
-			// pass, so bytesLeft always reflects the space left in readBuffer.
-			bytesLeft -= (int)(writePos - readBuffer);
+			// This subtracts the bytes written in this pass, so bytesLeft always reflects the space
+			// left in readBuffer.
+			bytesLeft -= (int)(writePos - startPos);
 			// A channel is finished when all its queued samples have been copied or when nothing
 			// more could be written; the state then moves to the next enabled channel.
 			if (mReadRemaining == 0 || startPos == writePos)

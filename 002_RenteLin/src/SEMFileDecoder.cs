@@ -198,13 +198,13 @@ class SEMFileDecoder : System.IDisposable
 	int GetNumTickRateSamplesBefore(DateTime firstSampleTime) {
         int numECGsamps = 0;
 
-        // Throws if no ECG times are stored yet, and also throws if every stored time is earlier
-        // than firstSampleTime, because the loop then reads past the end of the list.
-        DateTime ECGsampTime = this.mECGSampleTimes[0];
+        // Past the last stored time the count stops, so no stored times give 0 and all of them
+        // earlier than firstSampleTime give their count.
+        DateTime ECGsampTime = this.mECGSampleTimes.Count > 0 ? this.mECGSampleTimes[0] : firstSampleTime;
 		if(ECGsampTime < firstSampleTime) {
 			do {
 				++numECGsamps;				
-				ECGsampTime = this.mECGSampleTimes[numECGsamps];
+				ECGsampTime = numECGsamps < this.mECGSampleTimes.Count ? this.mECGSampleTimes[numECGsamps] : firstSampleTime;
 			} while (ECGsampTime < firstSampleTime);
 		}
 		
